@@ -1,0 +1,7 @@
+namespace InvoiceAI.Application.Importing
+{
+    public interface ISyrveReferenceCatalog
+    {
+        SyrveReferences Load();
+    }
+}

@@ -1,0 +1,8 @@
+namespace InvoiceAI.Application.Importing
+{
+    public enum SupplierCreationOrder
+    {
+        SdkFirst = 0,
+        RestApiFirst = 1
+    }
+}

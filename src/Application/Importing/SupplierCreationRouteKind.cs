@@ -1,0 +1,9 @@
+namespace InvoiceAI.Application.Importing
+{
+    internal enum SupplierCreationRouteKind
+    {
+        BackOfficeSdk,
+        BackOfficeSession,
+        Backend
+    }
+}

@@ -1,0 +1,7 @@
+namespace InvoiceAI.Application.Notices
+{
+    /// <summary>
+    /// Каков риск уже принятых строк.
+    /// </summary>
+    internal enum NoticeSeverity { Warning, Critical }
+}

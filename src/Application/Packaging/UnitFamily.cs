@@ -1,0 +1,11 @@
+using InvoiceAI.Localization;
+
+namespace InvoiceAI.Application.Packaging
+{
+    public enum UnitFamily
+    {
+        Unknown = 0,
+        Weight = 1,
+        Volume = 2
+    }
+}

@@ -1,0 +1,11 @@
+namespace InvoiceAI.Domain
+{
+    public enum PackageSource
+    {
+        None,
+        NameGuess,
+        SyrveContainer,
+        Learned,
+        Unresolved
+    }
+}

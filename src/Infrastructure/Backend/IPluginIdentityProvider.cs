@@ -1,0 +1,7 @@
+namespace InvoiceAI.Infrastructure.Backend
+{
+    internal interface IPluginIdentityProvider
+    {
+        PluginIdentity Current();
+    }
+}

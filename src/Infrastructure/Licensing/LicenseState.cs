@@ -1,0 +1,14 @@
+namespace InvoiceAI.Infrastructure.Licensing
+{
+    /// <summary>
+    /// Исход проверки внешней лицензии.
+    /// </summary>
+    public enum LicenseState
+    {
+        Active,
+
+        Denied,
+
+        Unavailable
+    }
+}

@@ -1,0 +1,10 @@
+namespace InvoiceAI.Infrastructure.Syrve
+{
+    internal enum CrmIdSource
+    {
+        License,
+        ServerFingerprint,
+        Corporation,
+        Department
+    }
+}

@@ -1,0 +1,7 @@
+namespace InvoiceAI.Infrastructure.Syrve
+{
+    internal interface ISyrveSessionCredentialsProvider
+    {
+        SyrveSessionCredentials Current();
+    }
+}
