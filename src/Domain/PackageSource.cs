@@ -6,6 +6,8 @@ namespace InvoiceAI.Domain
         NameGuess,
         SyrveContainer,
         Learned,
-        Unresolved
+        Unresolved,
+        UnitConversion,
+        NotApplicable
     }
 }

@@ -118,7 +118,7 @@ namespace InvoiceAI.Domain
         public MatchKind Kind { get; set; }
 
         /// <summary>
-        /// An Exact or Fuzzy match with a product is ready on its own. A Suspicious or unfound kind
+        /// An Exact, Fuzzy or Auto match with a product is ready on its own. A Suspicious or unfound kind
         /// needs Confirmed as well.
         /// </summary>
         public bool IsReady
@@ -126,7 +126,7 @@ namespace InvoiceAI.Domain
             get
             {
                 return MatchedProductId != null &&
-                       (Kind == MatchKind.Exact || Kind == MatchKind.Fuzzy || Confirmed);
+                       (Kind == MatchKind.Exact || Kind == MatchKind.Fuzzy || Kind == MatchKind.Auto || Confirmed);
             }
         }
 
@@ -152,6 +152,7 @@ namespace InvoiceAI.Domain
                     case MatchKind.Exact:
                         return Strings.Get("Match_Exact");
                     case MatchKind.Fuzzy:
+                    case MatchKind.Auto:
                         // MatchScore is passed as the format argument as it stands; no range is
                         // checked here.
                         return Strings.Format("Match_FuzzyPercent", MatchScore);

@@ -14,7 +14,8 @@ namespace InvoiceAI.Domain
         public const CatalogProductTypes Default = CatalogProductTypes.Goods;
 
         public static IReadOnlyList<CatalogProductTypes> Selectable { get; } =
-            Enum.GetValues(typeof(CatalogProductTypes)).Cast<CatalogProductTypes>().ToArray();
+            Enum.GetValues(typeof(CatalogProductTypes)).Cast<CatalogProductTypes>()
+                .Where(type => type != CatalogProductTypes.None).ToArray();
 
         /// <summary>
         /// The union of every declared type, used to strip unknown bits.

@@ -119,7 +119,7 @@ namespace InvoiceAI.Application.Matching
 
         static bool IsFirm(ParsedLine line)
         {
-            return line.Kind == MatchKind.Exact || line.Kind == MatchKind.Fuzzy;
+            return line.Kind == MatchKind.Exact || line.Kind == MatchKind.Fuzzy || line.Kind == MatchKind.Auto;
         }
 
         static void Assign(ParsedLine line, CatalogProduct product, int score, MatchKind kind)
