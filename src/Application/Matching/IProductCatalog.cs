@@ -5,6 +5,6 @@ namespace InvoiceAI.Application.Matching
 {
     public interface IProductCatalog
     {
-        IReadOnlyList<CatalogProduct> Load();
+        IReadOnlyList<CatalogProduct> Load(CatalogProductTypes types);
     }
 }

@@ -35,6 +35,14 @@ namespace InvoiceAI.Application.Surveys
         RetryLater,
     }
 
+    /// <summary>How sending the answers ended.</summary>
+    public enum SurveySubmitOutcome
+    {
+        Delivered,
+        Rejected,
+        RetryLater,
+    }
+
     public sealed class SurveyFetchResult
     {
         /// <summary>

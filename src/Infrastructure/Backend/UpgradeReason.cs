@@ -7,6 +7,12 @@ namespace InvoiceAI.Infrastructure.Backend
     {
         RunningLow,
 
-        Exhausted
+        Exhausted,
+
+        // The monthly package is used up.
+        MonthlyExhausted,
+
+        // Today's allowance is close to its limit.
+        DailyNearLimit
     }
 }

@@ -131,13 +131,13 @@ namespace InvoiceAI.Presentation.Import
             _orgMemorySync = new OrgMemorySync(_learning,
                 BackendOrgMemoryTarget.For(() => companyId),
                 InvoiceAI.Infrastructure.Feedback.BackoffPolicy.Standard(),
-                onApplied: () => _historyPrefill?.Wake());
+                serverStateKnown: () => _historyPrefill?.Wake());
             _historyPrefill?.Dispose();
             _historyPrefill = new InvoiceAI.Application.History.HistoryPrefill(
                 _learning,
                 () => new InvoiceAI.Infrastructure.Syrve.SyrveInvoiceHistory(),
                 () => InvoiceAI.Infrastructure.Licensing.LicenseMonitor.Current.State == InvoiceAI.Infrastructure.Licensing.LicenseState.Active,
-                onApplied: () => _orgMemorySync?.Wake());
+                adopted: () => _orgMemorySync?.Wake());
             // The outbox is created before the uploader and recorder that share it.
             _feedbackUploader?.Dispose();
             _feedbackOutbox = new FeedbackOutbox(FeedbackOutbox.ResolveDirectory(companyId, legacyCompanyId));
