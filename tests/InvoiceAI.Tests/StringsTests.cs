@@ -16,5 +16,18 @@ namespace InvoiceAI.Tests
         {
             Assert.Equal("No_Such_Key", Strings.Get("No_Such_Key"));
         }
+
+        [Fact]
+        public void FormattedKeyFillsItsArguments()
+        {
+            Assert.Equal("Unit kg set on 3 lines.", Strings.Format("Unit_AppliedToLines", "kg", 3));
+        }
+
+        [Fact]
+        public void CaptionStripsTheMenuArrow()
+        {
+            Assert.Equal("More ▾", Strings.Get("Import_MoreButton"));
+            Assert.Equal("More", Strings.Caption("Import_MoreButton"));
+        }
     }
 }

@@ -202,7 +202,7 @@ namespace InvoiceAI.Presentation.Import
                 Dock = DockStyle.Right,
                 Enabled = false
             };
-            _applyDocumentDiscountButton.Click += (s, e) => ApplyDocumentDiscount();
+            _applyDocumentDiscountButton.Click += (s, e) => ApplyDocumentDiscount(false);
             _applyDocumentDiscountButton.Visible = false;
             _saveDraftButton = new DevExpress.XtraEditors.SimpleButton
             {

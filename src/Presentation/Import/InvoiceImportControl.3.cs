@@ -13,26 +13,20 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using InvoiceAI.Adapter;
 using InvoiceAI.Application;
 using InvoiceAI.Application.Diagnostics;
 using InvoiceAI.Application.Feedback;
 using InvoiceAI.Application.Importing;
 using InvoiceAI.Application.Matching;
-using InvoiceAI.Application.Validation;
 using InvoiceAI.Domain;
 using InvoiceAI.Infrastructure.Licensing;
 using InvoiceAI.Infrastructure.Settings;
 using InvoiceAI.Infrastructure.History;
 using InvoiceAI.Infrastructure.Learning;
-using InvoiceAI.Infrastructure.Ocr;
-using InvoiceAI.Presentation.Startup;
 using InvoiceAI.Infrastructure.Syrve;
 using InvoiceAI.Localization;
 using InvoiceAI.Infrastructure.OrgMemory;
 using InvoiceAI.Infrastructure.Feedback;
-using InvoiceAI.Application.Survey;
-using InvoiceAI.Presentation.Survey;
 
 namespace InvoiceAI.Presentation.Import
 {

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
@@ -12,15 +13,11 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 using InvoiceAI.Application;
 using InvoiceAI.Application.Importing;
-using InvoiceAI.Application.Creation;
 using InvoiceAI.Application.Notices;
 using InvoiceAI.Application.Recognition;
-using InvoiceAI.Application.Syrve;
 using InvoiceAI.Domain;
 using InvoiceAI.Infrastructure.Backend;
-using InvoiceAI.Infrastructure.Export;
 using InvoiceAI.Infrastructure.History;
-using InvoiceAI.Infrastructure.Media;
 using InvoiceAI.Infrastructure.Settings;
 using InvoiceAI.Infrastructure.Syrve;
 using InvoiceAI.Infrastructure.Update;
@@ -273,6 +270,8 @@ public sealed partial class InvoiceImportControl : UserControl, IDiscountPromptV
         else
         {
             _status.Text = Localization.Strings.Get("Import_Cleared");
+            // A next file still being read in the background is opened once the reading ends.
+            _advanceWhenPrefetchCompletes = _importQueue.Count > 0;
         }
 
         UpdateQueueCaption();
@@ -348,6 +347,7 @@ public sealed partial class InvoiceImportControl : UserControl, IDiscountPromptV
     private void UpdateQueueCaption()
     {
         _queueButton.Text = Localization.Strings.Format("Import_QueueButtonFormat", _importQueue.Count);
+        _queueButton.Visible = _importQueue.Count > 0;
     }
 
     private void PruneQueue()
@@ -542,7 +542,7 @@ public sealed partial class InvoiceImportControl : UserControl, IDiscountPromptV
             var bytes = _selectedDocument ?? File.ReadAllBytes(_selectedPath);
             var client = new BackendClient(settings.BackendBaseUrl, settings.OrganizationApiKey);
             var service = new OcrRecognitionService(client, settings.OrganizationId);
-            var job = await service.RecognizeAsync(bytes, _selectedFileName ?? Path.GetFileName(_selectedPath), mimeType);
+            var job = await service.RecognizeAsync(bytes, _selectedFileName ?? Path.GetFileName(_selectedPath), mimeType, CancellationToken.None);
             BindInvoice(_resultMapper.Map(job.Result));
             TryRecordRecognition();
             _importQueue.RecordActiveRecognition(_invoice);
@@ -565,7 +565,7 @@ public sealed partial class InvoiceImportControl : UserControl, IDiscountPromptV
         }
         finally
         {
-            SetBusy(false);
+            SetBusy(false, null);
         }
     }
 
