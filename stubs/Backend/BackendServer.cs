@@ -179,6 +179,9 @@ namespace InvoiceAI.Stubs.Backend
         {
             if (call.Is("GET", "healthz")) return Json(200, new JObject { ["status"] = "ok" });
             if (call.Is("POST", "v1/plugin/activate")) return Activate(call);
+            // The release feed is public, so an unactivated workstation still sees (and fails to verify) updates.
+            if (call.Is("GET", "v1/plugin/latest-release")) return LatestRelease();
+            if (call.Is("GET", "v1/plugin/releases/*")) return Download(call.Args[0]);
 
             var bearer = call.Headers["Authorization"] ?? "";
             var org = _state.OrgByKey(bearer.StartsWith("Bearer ", StringComparison.Ordinal) ? bearer.Substring(7).Trim() : null);
@@ -193,8 +196,6 @@ namespace InvoiceAI.Stubs.Backend
             if (call.Is("GET", "v1/organizations/*/ocr-jobs/*")) return GetJob(org, call.Args[1]);
             if (call.Is("POST", "v1/organizations/*/suppliers")) return CreateSupplier(call, org);
             if (call.Is("GET", "v1/plugin/ocr-budget")) return Budget(org);
-            if (call.Is("GET", "v1/plugin/latest-release")) return LatestRelease();
-            if (call.Is("GET", "v1/plugin/releases/*")) return Download(call.Args[0]);
             if (call.Is("GET", "v1/plugin/alias-dictionary")) return AliasDictionary(call, org);
             if (call.Is("POST", "v1/plugin/match-feedback")) return MatchFeedback(call, org);
             if (call.Is("POST", "v1/plugin/match-reconciliation")) return Reconciliation(call, org);

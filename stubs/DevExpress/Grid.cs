@@ -114,21 +114,21 @@ namespace DevExpress.XtraGrid.Columns
         {
             FieldName = fieldName;
             _property = property;
-            OptionsColumn = new OptionsColumn(Apply);
-            DisplayFormat = new FormatInfo(_ => Apply());
+            OptionsColumn = new OptionsColumn(() => { ApplyEditing(); ApplyWidthMode(); });
+            DisplayFormat = new FormatInfo(format => Column.DefaultCellStyle.Format = format);
             Column = CreateColumn(IsBool(property) ? (DataGridViewCell)new GridCheckCell() : new GridTextCell());
             Apply();
         }
 
         public string FieldName { get; }
 
-        public string Caption { get => _caption ?? FieldName; set { _caption = value; Apply(); } }
+        public string Caption { get => _caption ?? FieldName; set { _caption = value; Column.HeaderText = Caption; } }
 
-        public int Width { get => _width; set { _width = value; Apply(); } }
+        public int Width { get => _width; set { _width = value; ApplyWidth(); } }
 
-        public int MinWidth { get => _minWidth; set { _minWidth = value; Apply(); } }
+        public int MinWidth { get => _minWidth; set { _minWidth = value; ApplyWidth(); } }
 
-        public bool Visible { get => _visible; set { _visible = value; Apply(); } }
+        public bool Visible { get => _visible; set { _visible = value; Column.Visible = value; } }
 
         /// <summary>Position among the shown columns; -1 hides the column.</summary>
         public int VisibleIndex
@@ -141,7 +141,7 @@ namespace DevExpress.XtraGrid.Columns
             }
         }
 
-        public string ToolTip { get => _toolTip; set { _toolTip = value ?? ""; Apply(); } }
+        public string ToolTip { get => _toolTip; set { _toolTip = value ?? ""; Column.ToolTipText = _toolTip; } }
 
         public OptionsColumn OptionsColumn { get; }
 
@@ -194,15 +194,28 @@ namespace DevExpress.XtraGrid.Columns
         private void Apply()
         {
             Column.HeaderText = Caption;
+            Column.Visible = _visible;
+            Column.ToolTipText = _toolTip;
+            Column.DefaultCellStyle.Format = DisplayFormat.FormatString;
+            ApplyWidth();
+            ApplyEditing();
+            ApplyWidthMode();
+        }
+
+        private void ApplyWidth()
+        {
             Column.MinimumWidth = Math.Max(2, _minWidth);
             Column.Width = Math.Max(Column.MinimumWidth, _width);
             Column.FillWeight = Math.Max(1, _width);
-            Column.Visible = _visible;
-            Column.ToolTipText = _toolTip;
-            Column.ReadOnly = !OptionsColumn.AllowEdit || _property == null || _property.IsReadOnly;
+        }
+
+        /// <summary>Read-only unless AllowEdit and the item's property can be written.</summary>
+        private void ApplyEditing() => Column.ReadOnly = !OptionsColumn.AllowEdit || _property == null || _property.IsReadOnly;
+
+        private void ApplyWidthMode()
+        {
             Column.AutoSizeMode = OptionsColumn.FixedWidth ? DataGridViewAutoSizeColumnMode.None : DataGridViewAutoSizeColumnMode.NotSet;
             Column.Resizable = OptionsColumn.FixedWidth ? DataGridViewTriState.False : DataGridViewTriState.NotSet;
-            Column.DefaultCellStyle.Format = DisplayFormat.FormatString;
         }
     }
 
