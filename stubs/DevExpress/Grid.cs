@@ -97,8 +97,8 @@ namespace DevExpress.XtraGrid.Views.Base
 namespace DevExpress.XtraGrid.Columns
 {
     /// <summary>
-    /// A column made for one field of the list items. Its settings live here and are applied to the
-    /// DataGridView column, which is swapped for a combo column when a combo editor is assigned.
+    /// A column made for one field of the list items: a check box column for a bool field, a text
+    /// column otherwise. Its settings are applied to the DataGridView column.
     /// </summary>
     public class GridColumn
     {
@@ -108,7 +108,6 @@ namespace DevExpress.XtraGrid.Columns
         private int _minWidth = 20;
         private bool _visible;
         private string _toolTip = "";
-        private RepositoryItem _columnEdit;
 
         internal GridColumn(string fieldName, PropertyDescriptor property)
         {
@@ -116,8 +115,24 @@ namespace DevExpress.XtraGrid.Columns
             _property = property;
             OptionsColumn = new OptionsColumn(() => { ApplyEditing(); ApplyWidthMode(); });
             DisplayFormat = new FormatInfo(format => Column.DefaultCellStyle.Format = format);
-            Column = CreateColumn(IsBool(property) ? (DataGridViewCell)new GridCheckCell() : new GridTextCell());
-            Apply();
+            Column = new DataGridViewColumn(IsBool(property) ? (DataGridViewCell)new GridCheckCell() : new GridTextCell())
+            {
+                Name = fieldName,
+                HeaderText = fieldName,
+                Tag = this,
+                Visible = false,
+                SortMode = DataGridViewColumnSortMode.NotSortable
+            };
+            // A field the items lack stays an empty, read-only column.
+            if (property != null)
+            {
+                Column.DataPropertyName = fieldName;
+                Column.ValueType = property.PropertyType;
+            }
+            // Numbers stand to the right, as in the grid this stands for.
+            if (IsNumber(property)) Column.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+            ApplyWidth();
+            ApplyEditing();
         }
 
         public string FieldName { get; }
@@ -147,59 +162,20 @@ namespace DevExpress.XtraGrid.Columns
 
         public FormatInfo DisplayFormat { get; }
 
-        public RepositoryItem ColumnEdit
-        {
-            get => _columnEdit;
-            set
-            {
-                _columnEdit = value;
-                if (value is RepositoryItemComboBox && !(Column.CellTemplate is GridComboCell)) Replace(new GridComboCell());
-            }
-        }
+        /// <summary>A combo editor here makes the cells edit in a combo box, read when each editor opens.</summary>
+        public RepositoryItem ColumnEdit { get; set; }
 
-        internal DataGridViewColumn Column { get; private set; }
+        internal DataGridViewColumn Column { get; }
 
         internal PropertyDescriptor Property => _property;
 
         private static bool IsBool(PropertyDescriptor property) =>
             property != null && (Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType) == typeof(bool);
 
-        private DataGridViewColumn CreateColumn(DataGridViewCell template)
+        private static bool IsNumber(PropertyDescriptor property)
         {
-            var column = new DataGridViewColumn(template) { Name = FieldName, Tag = this, SortMode = DataGridViewColumnSortMode.NotSortable };
-            // A field the items lack stays an empty, read-only column.
-            if (_property != null)
-            {
-                column.DataPropertyName = FieldName;
-                column.ValueType = _property.PropertyType;
-            }
-            return column;
-        }
-
-        private void Replace(DataGridViewCell template)
-        {
-            var old = Column;
-            Column = CreateColumn(template);
-            Apply();
-            var grid = old.DataGridView;
-            if (grid == null) return;
-            var index = old.Index;
-            var displayIndex = old.DisplayIndex;
-            grid.Columns.RemoveAt(index);
-            grid.Columns.Insert(index, Column);
-            Column.DisplayIndex = displayIndex;
-            (grid as GridControl)?.View?.EnsureRows();
-        }
-
-        private void Apply()
-        {
-            Column.HeaderText = Caption;
-            Column.Visible = _visible;
-            Column.ToolTipText = _toolTip;
-            Column.DefaultCellStyle.Format = DisplayFormat.FormatString;
-            ApplyWidth();
-            ApplyEditing();
-            ApplyWidthMode();
+            var type = property == null ? null : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            return type == typeof(decimal) || type == typeof(int) || type == typeof(long) || type == typeof(double) || type == typeof(float);
         }
 
         private void ApplyWidth()
@@ -396,6 +372,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         private int _focusedRow = -1;
         private int _quietSelection;
         private int _pushing;
+        private bool _pressedCurrentCell;
         private Form _customization;
 
         public GridView(GridControl grid)
@@ -416,10 +393,19 @@ namespace DevExpress.XtraGrid.Views.Grid
                 ShowingEditor?.Invoke(this, args);
                 e.Cancel = args.Cancel;
             };
-            // A check box writes its value on the click itself, not when the cell is left.
-            grid.CurrentCellDirtyStateChanged += (s, e) =>
+            // With MouseDownFocused a press on the cell that is already current opens its editor.
+            grid.MouseDown += (s, e) =>
             {
-                if (grid.IsCurrentCellDirty && grid.CurrentCell is GridCheckCell) grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                var hit = grid.HitTest(e.X, e.Y);
+                _pressedCurrentCell = e.Button == MouseButtons.Left && Control.ModifierKeys == Keys.None && !grid.IsCurrentCellInEditMode
+                    && hit.Type == DataGridViewHitTestType.Cell && grid.CurrentCell != null && !(grid.CurrentCell is GridCheckCell)
+                    && grid.CurrentCell.RowIndex == hit.RowIndex && grid.CurrentCell.ColumnIndex == hit.ColumnIndex;
+            };
+            grid.CellMouseUp += (s, e) =>
+            {
+                if (_pressedCurrentCell && OptionsBehavior.EditorShowMode == EditorShowMode.MouseDownFocused && !grid.IsCurrentCellInEditMode)
+                    grid.BeginEdit(true);
+                _pressedCurrentCell = false;
             };
             grid.CurrentCellChanged += (s, e) => CheckFocusedRow();
             grid.SelectionChanged += (s, e) =>
@@ -572,7 +558,8 @@ namespace DevExpress.XtraGrid.Views.Grid
         internal void EnsureRows()
         {
             if (!(Grid.DataSource is System.Collections.IList list) || list.Count == RowCount) return;
-            if (Grid.IsCurrentCellInEditMode || _pushing > 0 || Grid.Columns.Count == 0) return;
+            if (_pushing > 0 || Grid.Columns.Count == 0) return;
+            if (Grid.IsCurrentCellInEditMode) Grid.EndEdit();
             (Grid.BindingContext[Grid.DataSource] as CurrencyManager)?.Refresh();
         }
 

@@ -37,18 +37,21 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
     }
 
-    internal sealed class GridTextCell : DataGridViewTextBoxCell
-    {
-        public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle,
-            TypeConverter formattedValueTypeConverter, TypeConverter valueTypeConverter) =>
-            GridValues.Parse(formattedValue, ValueType, null);
-
-        protected override bool SetValue(int rowIndex, object value) =>
-            GridValues.ViewOf(this)?.Push(this, rowIndex, value, written => base.SetValue(rowIndex, written)) ?? base.SetValue(rowIndex, value);
-    }
-
+    /// <summary>A check box cell that writes its value on the click or key that toggles it.</summary>
     internal sealed class GridCheckCell : DataGridViewCheckBoxCell
     {
+        protected override void OnContentClick(DataGridViewCellEventArgs e)
+        {
+            base.OnContentClick(e);
+            if (!ReadOnly) DataGridView?.EndEdit();
+        }
+
+        protected override void OnKeyUp(KeyEventArgs e, int rowIndex)
+        {
+            base.OnKeyUp(e, rowIndex);
+            if (e.KeyCode == Keys.Space && !ReadOnly) DataGridView?.EndEdit();
+        }
+
         public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle,
             TypeConverter formattedValueTypeConverter, TypeConverter valueTypeConverter) =>
             formattedValue is CheckState state ? state == CheckState.Checked : formattedValue is bool check && check;
@@ -57,18 +60,23 @@ namespace DevExpress.XtraGrid.Views.Grid
             GridValues.ViewOf(this)?.Push(this, rowIndex, value, written => base.SetValue(rowIndex, written)) ?? base.SetValue(rowIndex, value);
     }
 
-    /// <summary>A cell shown as text and edited in a combo box filled from the column's combo editor.</summary>
-    internal sealed class GridComboCell : DataGridViewCell
+    /// <summary>
+    /// A cell shown as text and edited in a text box, or in a combo box filled from the column's
+    /// combo editor once one is assigned.
+    /// </summary>
+    internal sealed class GridTextCell : DataGridViewCell
     {
-        public override Type EditType => typeof(GridComboEditor);
+        public override Type EditType => GridValues.ComboOf(this) != null ? typeof(GridComboEditor) : typeof(DataGridViewTextBoxEditingControl);
 
         public override Type FormattedValueType => typeof(string);
 
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
             base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
+            var text = initialFormattedValue as string ?? "";
             // The items are read now, after ShowingEditor, whose handler may have rebuilt them.
-            (DataGridView.EditingControl as GridComboEditor)?.Load(GridValues.ComboOf(this), initialFormattedValue as string ?? "");
+            if (DataGridView.EditingControl is GridComboEditor combo) combo.Load(GridValues.ComboOf(this), text);
+            else DataGridView.EditingControl.Text = text;
         }
 
         public override bool KeyEntersEditMode(KeyEventArgs e) =>
@@ -77,7 +85,7 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle,
             TypeConverter formattedValueTypeConverter, TypeConverter valueTypeConverter) =>
-            GridValues.Parse(formattedValue, ValueType, GridValues.ComboOf(this));
+            GridValues.Parse(formattedValue, (OwningColumn?.Tag as GridColumn)?.Property?.PropertyType, GridValues.ComboOf(this));
 
         protected override bool SetValue(int rowIndex, object value) =>
             GridValues.ViewOf(this)?.Push(this, rowIndex, value, written => base.SetValue(rowIndex, written)) ?? base.SetValue(rowIndex, value);
@@ -90,10 +98,11 @@ namespace DevExpress.XtraGrid.Views.Grid
             using (var back = new SolidBrush(selected ? cellStyle.SelectionBackColor : cellStyle.BackColor))
                 graphics.FillRectangle(back, cellBounds);
             PaintBorder(graphics, clipBounds, cellBounds, cellStyle, advancedBorderStyle);
-            var textBounds = new Rectangle(cellBounds.X + 2, cellBounds.Y, cellBounds.Width - 4, cellBounds.Height - 1);
+            var textBounds = new Rectangle(cellBounds.X + 2, cellBounds.Y, cellBounds.Width - 5, cellBounds.Height - 1);
+            var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
+            if (cellStyle.Alignment == DataGridViewContentAlignment.MiddleRight) flags |= TextFormatFlags.Right;
             TextRenderer.DrawText(graphics, formattedValue as string, cellStyle.Font, textBounds,
-                selected ? cellStyle.SelectionForeColor : cellStyle.ForeColor,
-                TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                selected ? cellStyle.SelectionForeColor : cellStyle.ForeColor, flags);
         }
     }
 
