@@ -429,7 +429,7 @@ namespace InvoiceAI.Application.Reconciliation
 
                 // A round none of whose lines are found any more sends nothing: its checkpoint
                 // is closed without a report.
-                if (comparison.State == ReconciliationState.Unknown && comparison.LinesChecked == 0)
+                if (comparison.State == ReconciliationState.Checked && comparison.LinesChecked == 0)
                 {
                     AppLog.Warn("Reconciliation", $"none of the {entry.Lines.Count} saved lines of document {entry.DocumentId} was found again, nothing is reported");
                     // The checkpoint is closed with no report and no rejection counted.
