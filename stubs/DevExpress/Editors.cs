@@ -354,6 +354,10 @@ namespace DevExpress.XtraEditors
 
         public string ToolTip { set => ToolTipHost.Set(this, ref _toolTip, value); }
 
+        // A label docked to fill takes the space it is given, as docking overrides auto-size in
+        // WinForms; Mono would shrink it to its text.
+        public override bool AutoSize { get => base.AutoSize && Dock != DockStyle.Fill; set => base.AutoSize = value; }
+
         protected override Padding DefaultMargin => new Padding(3);
 
         public override Size GetPreferredSize(Size proposedSize)

@@ -26,9 +26,9 @@ namespace InvoiceAI.Infrastructure.Update
                 using (var rsa = new RSACryptoServiceProvider())
                 {
                     rsa.FromXmlString(publicKeyXml);
-                    // The digest name is passed as a constant, so the signature must have been
-                    // made over a SHA-256 hash of the payload.
-                    return rsa.VerifyHash(sha256Hash, "SHA256", signature);
+                    // The digest's OID is passed as a constant, so the signature must have been
+                    // made over a SHA-256 hash of the payload. Mono takes only the OID here.
+                    return rsa.VerifyHash(sha256Hash, CryptoConfig.MapNameToOID("SHA256"), signature);
                 }
             }
             catch (Exception)
