@@ -84,9 +84,9 @@ namespace InvoiceAI.Application.Importing
                     ? decimal.Round(withoutVatSum * invoice.TotalWithVat.Value / rowsWithVat, 2, MidpointRounding.AwayFromZero)
                     : 0m);
 
-            // The excise is kept out of the rows' share: the rows are spread over the document
-            // total without it.
-            var withoutExcise = invoice.TotalWithVat.Value - (invoice.ExciseAmount ?? 0m);
+            // An excise not yet on the rows is kept out of their share: the rows are spread over
+            // the document total without it.
+            var withoutExcise = invoice.TotalWithVat.Value - (invoice.ExciseAllocated ? 0m : invoice.ExciseAmount ?? 0m);
             // Inspect counts an unallocated excise on the rows' side, so the rows' share here is
             // the document total less that excise.
             var withVat = Allocate(lines, line => line.TotalWithVat.Value, withoutExcise);

@@ -156,7 +156,7 @@ namespace InvoiceAI.Application.Matching
                 ? ReadyRule.IsReady(line.Name, ranked.Select(entry =>
                     new ReadyCandidate(entry.Key.Name, entry.Value)).ToList())
                 : leader.Value >= Threshold && !IsTie(ranked);
-            Assign(line, leader.Key, leader.Value, ready ? MatchKind.Auto : MatchKind.Fuzzy);
+            Assign(line, leader.Key, leader.Value, ready ? MatchKind.Auto : MatchKind.Suspicious);
             for (var i = 0; i < ranked.Count; i++)
                 line.Suggestions.Add(Suggest(ranked[i].Key, ranked[i].Value, SuggestionSource.Text, i == 0 && ready));
         }

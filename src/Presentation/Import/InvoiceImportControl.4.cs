@@ -121,6 +121,7 @@ namespace InvoiceAI.Presentation.Import {
                 _lines.Remove(line);
             }
             _itemsView.RefreshData();
+            UpdateSummary();
             MarkInvoiceChanged();
             UpdateCreateProductAvailability();
             _status.Text = Strings.Format("Import_LinesDeleted", removable.Count);
