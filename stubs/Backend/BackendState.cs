@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace InvoiceAI.Stubs.Backend
@@ -181,9 +182,25 @@ namespace InvoiceAI.Stubs.Backend
                 })
                 .ToList();
 
-        /// <summary>The printed name as the matcher keys it: trimmed, lower-case, single spaces.</summary>
-        public static string KeyOf(string name) =>
-            string.Join(" ", (name ?? "").ToLowerInvariant()
-                .Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+        /// <summary>
+        /// The printed name as the plug-in's matcher keys it: lower-case runs of letters and digits joined by
+        /// single spaces, a point or comma between two digits kept as a point, an apostrophe between two letters
+        /// dropped ("  Шок. МОЛОЧНИЙ 2,5% " is "шок молочний 2.5").
+        /// </summary>
+        public static string KeyOf(string name)
+        {
+            var text = (name ?? "").ToLowerInvariant();
+            var key = new StringBuilder();
+            for (var i = 0; i < text.Length; i++)
+            {
+                var ch = text[i];
+                bool Between(Func<char, bool> kind) => i > 0 && i + 1 < text.Length && kind(text[i - 1]) && kind(text[i + 1]);
+                if (char.IsLetterOrDigit(ch)) key.Append(ch);
+                else if ((ch == '.' || ch == ',') && Between(c => c >= '0' && c <= '9')) key.Append('.');
+                else if (!("'\u2019\u02BC".IndexOf(ch) >= 0 && Between(char.IsLetter)) && key.Length > 0 && key[key.Length - 1] != ' ')
+                    key.Append(' ');
+            }
+            return key.ToString().TrimEnd();
+        }
     }
 }

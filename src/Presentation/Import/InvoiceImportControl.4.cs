@@ -96,6 +96,7 @@ namespace InvoiceAI.Presentation.Import {
             _itemsView.RefreshData();
             // The new line is focused so the operator can type into it right away.
             _itemsView.FocusedRowHandle = _itemsView.RowCount - 1;
+            UpdateSummary();
             MarkInvoiceChanged();
             UpdateCreateProductAvailability();
         }

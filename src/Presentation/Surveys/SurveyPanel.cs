@@ -301,7 +301,7 @@ namespace InvoiceAI.Presentation.Surveys
             var width = Math.Max(120, ClientSize.Width - 2 * Inset - SystemInformation.VerticalScrollBarWidth);
             var y = Inset;
 
-            if (_intro.Visible)
+            if (!string.IsNullOrWhiteSpace(_survey.Intro))
             {
                 _intro.SetBounds(Inset, y, width, Measure(_intro, width));
                 y = _intro.Bottom + QuestionGap;
@@ -319,7 +319,7 @@ namespace InvoiceAI.Presentation.Surveys
                 y = view.Place(y, width) + QuestionGap;
             }
 
-            if (_requiredNote.Visible)
+            if (_survey.Questions.Any(question => question.Required))
             {
                 _requiredNote.SetBounds(Inset, y, width, Measure(_requiredNote, width));
                 y = _requiredNote.Bottom + 16;
