@@ -415,6 +415,16 @@ namespace DevExpress.XtraGrid.Views.Grid
             grid.CellFormatting += OnCellFormatting;
             // A text that does not read as the column's type keeps the editor open instead of a message box.
             grid.DataError += (s, e) => e.ThrowException = false;
+            // Mono leaves a closed editor drawn over its cell, also when the lines under it are
+            // replaced; it is hidden, and shown again by the next edit.
+            grid.CellEndEdit += (s, e) => HideClosedEditor();
+            if (grid.DataSource is IBindingList lines)
+                lines.ListChanged += (s, e) => { if (e.ListChangedType == ListChangedType.Reset) HideClosedEditor(); };
+        }
+
+        private void HideClosedEditor()
+        {
+            if (Grid.EditingControl != null && !Grid.IsCurrentCellInEditMode) Grid.EditingControl.Visible = false;
         }
 
         public event CancelEventHandler ShowingEditor;
