@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using InvoiceAI.Domain;
@@ -53,11 +52,7 @@ namespace InvoiceAI.Tests
                 DocumentType.INCOMING_INVOICE, new List<DocumentStatus> { DocumentStatus.NEW, DocumentStatus.PROCESSED }, null, true).CallSync();
 
         private static void Save(InvoiceImportControl control) =>
-            Ui.AnswerDialogs(() =>
-            {
-                var task = (Task)Ui.Call(control, "SaveIncomingInvoiceAsync");
-                Ui.PumpUntil(() => task.IsCompleted);
-            }, form => form.Close());
+            ImportJobsTests.Run(control, "SaveIncomingInvoiceAsync", form => form.Close());
 
         [Fact]
         public void SendButtonSavesTheInvoiceAndOpensIt()

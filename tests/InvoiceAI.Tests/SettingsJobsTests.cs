@@ -22,10 +22,6 @@ using InvoiceAI.Presentation.Import;
 using InvoiceAI.Presentation.Settings;
 using InvoiceAI.Presentation.Shared;
 using InvoiceAI.Stubs.Backend;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace InvoiceAI.Tests
@@ -119,17 +115,6 @@ namespace InvoiceAI.Tests
             }
         }
 
-        /// <summary>A one-page invoice in the layout the backend stand-in reads.</summary>
-        private static byte[] InvoicePdf()
-        {
-            var builder = new PdfDocumentBuilder();
-            var page = builder.AddPage(PageSize.A4);
-            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-            var lines = new[] { "Supplier: Fresh Farm Produce", "Invoice: FF-2001", "Date: 2025-03-03", "Currency: UAH", "Tomatoes | 10 | kg | 30 | 20" };
-            for (var i = 0; i < lines.Length; i++) page.AddText(lines[i], 11, new PdfPoint(40, 780 - 18 * i), font);
-            return builder.Build();
-        }
-
         [Fact]
         public void ImportTabHoldsTheDeniedLicenceAndShowsTheBudgetAndItsNotice()
         {
@@ -157,7 +142,7 @@ namespace InvoiceAI.Tests
                     // Past the gate one page is read; the timer's next refresh shows the month used
                     // up and announces it once, with the upgrade offer.
                     var recognition = new OcrRecognitionService(new BackendClient(server.BaseUrl, "key-test"), "org-test", TimeSpan.FromMilliseconds(50));
-                    Assert.Equal("succeeded", Task.Run(() => recognition.RecognizeAsync(InvoicePdf(), "ff.pdf", "application/pdf", CancellationToken.None)).Result.Status);
+                    Assert.Equal("succeeded", Task.Run(() => recognition.RecognizeAsync(ImportJobsTests.Pdf("Supplier: Fresh Farm Produce", "Invoice: FF-2001", "Date: 2025-03-03", "Currency: UAH", "Tomatoes | 10 | kg | 30 | 20"), "ff.pdf", "application/pdf", CancellationToken.None)).Result.Status);
                     var timer = Ui.Field<System.Windows.Forms.Timer>(control, "_ocrBudgetRefreshTimer");
                     var exhausted = Strings.Get("Notice_QuotaExhausted") + " " + Strings.Format("Notice_UpgradeRecommendation", "Kitchen 500", 500d, 900d);
                     for (var tick = 0; tick < 2; tick++)

@@ -342,11 +342,8 @@ namespace InvoiceAI.Presentation.Import
         /// </summary>
         private async Task PrefetchQueuedInvoicesAsync(CancellationToken token)
         {
-            var companyId = CurrentCompany.Id;
-            var settings = InvoiceSettings.Load(companyId);
-            if (string.IsNullOrWhiteSpace(settings.OrganizationId) || string.IsNullOrWhiteSpace(settings.OrganizationApiKey)
-                || settings.RequiresCompanySelection(companyId) || settings.NeedsCompanyReactivation()
-                || settings.HasCompanyMismatch(companyId) || !LicenseAccessPolicy.AllowsOcr(LicenseMonitor.Current))
+            var settings = ConnectedBackend.SettingsFor(CurrentCompany.Id);
+            if (settings == null || !LicenseAccessPolicy.AllowsOcr(LicenseMonitor.Current))
                 return;
 
             var queue = _importQueue;
