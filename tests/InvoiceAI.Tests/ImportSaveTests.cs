@@ -69,14 +69,16 @@ namespace InvoiceAI.Tests
                     Assert.Equal(before + 1, SavedDocuments().Count);
                     Assert.Single(BackOfficeData.OpenedInvoiceIds);
 
-                    // A line added after the save goes to the same document.
+                    // A line added after the save goes to the same document at its own amount; the
+                    // lines already sent keep theirs, on screen as in the back office.
+                    var sent = lines.Select(line => line.TotalWithVat).ToList();
                     lines.Add(new ParsedLine { Name = "Onions", Quantity = 5m, Unit = "kg", VatRate = 20m, UnitPriceWithoutVat = 8m, UnitPriceWithVat = 9.6m, TotalWithVat = 48m });
                     Ui.Call(control, "RematchLines");
-                    Ui.Field<ParsedInvoice>(control, "_invoice").TotalWithVat += 48m;
-                    Save(control);
+                    ImportJobsTests.Run(control, "SaveIncomingInvoiceAsync", form => { if (form.Text == "Document discount") ImportJobsTests.Press(form, "Yes"); else form.Close(); });
                     Assert.Equal(before + 1, SavedDocuments().Count);
                     var saved = (IncomingInvoice)ServiceClientFactory.DocumentService.GetDocument(DocumentType.INCOMING_INVOICE, BackOfficeData.OpenedInvoiceIds[0]).CallSync();
-                    Assert.Equal(3, saved.Items.Count);
+                    Assert.Equal(sent.Concat(new decimal?[] { 48m }), saved.Items.Cast<IncomingInvoiceItem>().Select(item => (decimal?)item.Sum));
+                    Assert.Equal(sent, lines.Take(2).Select(line => line.TotalWithVat));
                 }
             }
         }

@@ -42,7 +42,9 @@ namespace InvoiceAI.Presentation.Import
             // Lines added or deleted on the grid live only in _lines, so the invoice is pointed at
             // them before anything is built from it.
             _invoice.Items = _lines.ToList();
-            if (!ResolveDocumentTotalBeforeSave()) return;
+            // Lines appended to a saved document are sent at their own amounts: the printed total
+            // was checked, and any difference spread, on the first save.
+            if (!_savedDocumentId.HasValue && !ResolveDocumentTotalBeforeSave()) return;
 
             var supplier = GetSelectedReference<SyrveSupplier>(_syrveSupplier);
             var headerStore = GetSelectedReference<SyrveStore>(_headerStore);
