@@ -127,6 +127,11 @@ namespace InvoiceAI.Tests
                     Assert.NotNull(next.Items[0].PriceChangeWarning);
                     Assert.Null(next.Items[1].PriceChangeWarning);
                     Assert.Contains(Strings.Format("Price_ChangeMessage", Strings.Get("Price_Increased"), "50", "2", "3"), Ui.Field<MemoEdit>(control, "_warnings").Text);
+
+                    // A supplier chosen by hand over the recognised one survives a reload of the references.
+                    supplier.SelectedIndex = Enumerable.Range(0, supplier.Properties.Items.Count).Single(index => supplier.Properties.Items[index].ToString() == "City Wholesale Foods");
+                    Assert.True(control.RefreshForTabSelected());
+                    Assert.Equal("City Wholesale Foods", supplier.Text);
                 }
             }
         }

@@ -395,6 +395,9 @@ namespace InvoiceAI.Presentation.Import
                 OpenSupplierPicker();
                 return;
             }
+            // A supplier the operator selects is kept on the invoice, so a reload of the
+            // references and a cancelled search come back to it.
+            if (!_selectingRecognizedSupplier && selectedReference != null && _invoice != null) _invoice.SyrveSupplierId = selectedReference.Id;
             _supplierMatchCaption.Text = "";
             MarkInvoiceChanged();
             if (_selectingRecognizedSupplier) return;
