@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using InvoiceAI.Domain;
+using InvoiceAI.Localization;
 using InvoiceAI.Presentation.Import;
 using Resto.Data;
 using Resto.Stubs;
@@ -74,7 +75,7 @@ namespace InvoiceAI.Tests
                     var sent = lines.Select(line => line.TotalWithVat).ToList();
                     lines.Add(new ParsedLine { Name = "Onions", Quantity = 5m, Unit = "kg", VatRate = 20m, UnitPriceWithoutVat = 8m, UnitPriceWithVat = 9.6m, TotalWithVat = 48m });
                     Ui.Call(control, "RematchLines");
-                    ImportJobsTests.Run(control, "SaveIncomingInvoiceAsync", form => { if (form.Text == "Document discount") ImportJobsTests.Press(form, "Yes"); else form.Close(); });
+                    ImportJobsTests.Run(control, "SaveIncomingInvoiceAsync", form => { if (form.Text == Strings.Get("Discount_Title")) ImportJobsTests.Press(form, "Yes"); else form.Close(); });
                     Assert.Equal(before + 1, SavedDocuments().Count);
                     var saved = (IncomingInvoice)ServiceClientFactory.DocumentService.GetDocument(DocumentType.INCOMING_INVOICE, BackOfficeData.OpenedInvoiceIds[0]).CallSync();
                     Assert.Equal(sent.Concat(new decimal?[] { 48m }), saved.Items.Cast<IncomingInvoiceItem>().Select(item => (decimal?)item.Sum));
