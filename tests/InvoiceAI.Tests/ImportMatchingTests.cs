@@ -326,6 +326,13 @@ namespace InvoiceAI.Tests
                     Assert.Equal(150m, Lines(control).Sum(line => line.TotalWithVat));
                     Assert.Equal(Strings.Format("Discount_AppliedSummary", 12m.ToString("N2"), 2), Status(control));
                     Assert.False(distribute.Visible);
+
+                    // A printed excise is rounded to the cent: 6.01 is 5 % of 120.13, and the wine still carries it.
+                    var rounded = ImportSaveTests.Invoice(("Red wine 13% vol", 1m, 100m));
+                    rounded.Items[0].TotalWithVat = 120.13m;
+                    Ui.Call(control, "BindInvoice", rounded);
+                    excise.Text = 6.01m.ToString("0.00");
+                    Assert.Equal(126.14m, Lines(control)[0].TotalWithVat);
                 }
             }
         }

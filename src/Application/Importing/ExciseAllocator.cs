@@ -69,9 +69,11 @@ namespace InvoiceAI.Application.Importing
             // This is the body total the excised lines must add up to. Example: excise 5.00 at
             // rate 0.05 gives 100.00, so the target is 10000 cents.
             var targetCents = ToCents(invoice.ExciseAmount.Value / rate);
+            // The printed excise may be off by half a cent, which the division scales by 1/rate.
+            var toleranceCents = ToleranceCents + (long)Math.Ceiling(0.5m / rate);
             // Every subset of 1 to 4 lines is tried. With 40 candidates that is 91,390 four-line
             // sets plus the smaller ones.
-            var combinations = FindCombinations(candidates, targetCents);
+            var combinations = FindCombinations(candidates, targetCents, toleranceCents);
             if (combinations.Count == 0)
             {
                 return new ExciseAllocationResult(ExciseAllocationOutcome.NotFound,
@@ -135,14 +137,14 @@ namespace InvoiceAI.Application.Importing
             return (long)decimal.Round(amount * 100m, 0, MidpointRounding.AwayFromZero);
         }
 
-        private static List<List<ParsedLine>> FindCombinations(List<ParsedLine> lines, long targetCents)
+        private static List<List<ParsedLine>> FindCombinations(List<ParsedLine> lines, long targetCents, long toleranceCents)
         {
             var results = new List<List<ParsedLine>>();
             var max = Math.Min(MaxCombinationSize, lines.Count);
             var current = new List<ParsedLine>();
             for (var size = 1; size <= max; size++)
             {
-                Combine(lines, size, 0, current, 0, targetCents, results);
+                Combine(lines, size, 0, current, 0, targetCents, results, toleranceCents);
             }
 
             return results;
@@ -150,13 +152,13 @@ namespace InvoiceAI.Application.Importing
 
         private static void Combine(List<ParsedLine> lines, int size, int start,
             List<ParsedLine> current, long sumCents, long targetCents,
-            List<List<ParsedLine>> results)
+            List<List<ParsedLine>> results, long toleranceCents)
         {
             if (current.Count == size)
             {
                 // Each line total is rounded to cents before summing, and the sum may differ from
-                // the target by up to 2 cents either way.
-                if (Math.Abs(sumCents - targetCents) <= ToleranceCents)
+                // the target by up to the tolerance either way.
+                if (Math.Abs(sumCents - targetCents) <= toleranceCents)
                 {
                     results.Add(new List<ParsedLine>(current));
                 }
@@ -170,7 +172,7 @@ namespace InvoiceAI.Application.Importing
             {
                 current.Add(lines[i]);
                 Combine(lines, size, i + 1, current,
-                    sumCents + ToCents(lines[i].TotalWithVat.Value), targetCents, results);
+                    sumCents + ToCents(lines[i].TotalWithVat.Value), targetCents, results, toleranceCents);
                 current.RemoveAt(current.Count - 1);
             }
         }
