@@ -145,6 +145,15 @@ namespace InvoiceAI.Tests
                     Assert.False(Ui.Field<SimpleButton>(control, "_recognizeButton").Enabled);
                     Assert.Equal(Strings.Get("Import_Cleared"), Status(control));
                 }
+
+                // A file put back while it is being read waits again, so the queue can start it later.
+                var queue = new InvoiceImportQueue(Path.Combine(sandbox.Root, "deferred.queue"));
+                queue.Enqueue(new[] { pdf });
+                Assert.True(queue.TryStartNext(out _));
+                queue.RecordActiveRecognitionStarted();
+                queue.DeferActive();
+                Assert.True(queue.TryStartNext(out var again));
+                Assert.Equal(pdf, again);
             }
         }
 

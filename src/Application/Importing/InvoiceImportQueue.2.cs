@@ -272,6 +272,7 @@ namespace InvoiceAI.Application.Importing
                     current.Error = null;
                     current.Status = InvoiceQueueItemStatus.Recognized;
                 }
+                else if (current.Status == InvoiceQueueItemStatus.Recognizing) current.Status = InvoiceQueueItemStatus.Waiting;
                 if (File.Exists(current.Path) && !_pending.Any(item => string.Equals(item.Path, current.Path, StringComparison.OrdinalIgnoreCase)))
                     _pending.Enqueue(current);
                 SaveUnsafe();

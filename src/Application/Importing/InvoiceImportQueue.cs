@@ -409,13 +409,15 @@ namespace InvoiceAI.Application.Importing
                 if (_active == null) return;
                 var current = _active;
                 _active = null;
-                // Without an invoice the item keeps its previous status, result and error.
+                // Without an invoice the item keeps its previous status, result and error; an
+                // interrupted read goes back to Waiting so the queue can start it again.
                 if (invoice != null)
                 {
                     current.Invoice = invoice;
                     current.Error = null;
                     current.Status = InvoiceQueueItemStatus.Recognized;
                 }
+                else if (current.Status == InvoiceQueueItemStatus.Recognizing) current.Status = InvoiceQueueItemStatus.Waiting;
                 // Not re-added if its file is gone or the path is already pending. In either case
                 // the item is simply dropped.
                 if (File.Exists(current.Path) && !_pending.Any(item => string.Equals(item.Path, current.Path, StringComparison.OrdinalIgnoreCase)))
