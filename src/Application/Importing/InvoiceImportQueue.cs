@@ -526,7 +526,7 @@ namespace InvoiceAI.Application.Importing
 
         private static InvoiceQueueItem NewWaitingItem(string path)
         {
-            return string.IsNullOrWhiteSpace(path) ? null : new InvoiceQueueItem { Path = path, Status = InvoiceQueueItemStatus.Waiting };
+            return string.IsNullOrWhiteSpace(path) ? null : new InvoiceQueueItem { Path = path, Status = InvoiceQueueItemStatus.Waiting, QueuedAtUtc = DateTimeOffset.UtcNow };
         }
 
         private static InvoiceQueueItem ExistingItemOrNull(InvoiceQueueItem item)
