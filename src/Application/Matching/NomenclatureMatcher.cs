@@ -57,7 +57,7 @@ namespace InvoiceAI.Application.Matching
         {
             // A product whose Id is already indexed is ignored. Each accepted add rebuilds the
             // whole vocabulary, so the cost of one add grows with the catalog size.
-            if (product == null || _index.ContainsKey(product.Id)) return;
+            if (product == null || string.IsNullOrWhiteSpace(product.Name) || _index.ContainsKey(product.Id)) return;
             Add(product);
             RebuildVocabulary();
         }
