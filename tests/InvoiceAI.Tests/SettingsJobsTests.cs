@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -355,7 +356,27 @@ namespace InvoiceAI.Tests
                         Assert.Equal("archive-missing-file:" + Path.Combine("Adapters", "InvoiceAI.Adapter.dll"), Apply().ErrorMessage);
                         Assert.Equal("9.1.0 InvoiceAI.Plugin.dll", File.ReadAllText(Path.Combine(plugins, "InvoiceAI.Plugin.dll")));
                     }
+
+                    // A release linked on another host is fetched without the organisation's key.
+                    var requests = new List<HttpRequestMessage>();
+                    var keyed = new BackendClient(url, "org-key", new RecordingHandler(requests));
+                    Task.Run(() => keyed.DownloadPluginReleaseAsync("http://releases.invalid/InvoiceAI.zip")).Wait();
+                    Task.Run(() => keyed.DownloadPluginReleaseAsync("/v1/plugin/releases/InvoiceAI.zip")).Wait();
+                    Assert.Equal(new[] { false, true }, requests.Select(request => request.Headers.Authorization != null));
                 }
+            }
+        }
+
+        private sealed class RecordingHandler : HttpMessageHandler
+        {
+            private readonly List<HttpRequestMessage> _requests;
+
+            public RecordingHandler(List<HttpRequestMessage> requests) => _requests = requests;
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                _requests.Add(request);
+                return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[0]) });
             }
         }
 

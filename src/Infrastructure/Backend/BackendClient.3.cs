@@ -18,6 +18,7 @@ namespace InvoiceAI.Infrastructure.Backend
     {
         private readonly HttpClient _http;
         private readonly string _baseUrl;
+        private readonly HttpClient _foreignHttp;
 
         public BackendClient(string baseUrl, string organizationApiKey, HttpMessageHandler handler = null)
             : this(baseUrl, organizationApiKey, handler, null)
@@ -33,6 +34,8 @@ namespace InvoiceAI.Infrastructure.Backend
             // Default HttpClient timeout is 100 seconds; bounded request/response calls
             // should fail sooner instead of stalling the caller.
             _http.Timeout = TimeSpan.FromSeconds(30);
+            _foreignHttp = handler == null ? new HttpClient() : new HttpClient(handler, false);
+            _foreignHttp.Timeout = TimeSpan.FromSeconds(30);
             if (!string.IsNullOrEmpty(organizationApiKey))
                 _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", organizationApiKey);
 
@@ -208,7 +211,7 @@ namespace InvoiceAI.Infrastructure.Backend
             var url = downloadUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                 ? downloadUrl
                 : _baseUrl + downloadUrl;
-            using (var response = await _http.GetAsync(url).ConfigureAwait(false))
+            using (var response = await SendDownloadAsync(url).ConfigureAwait(false))
             {
                 if (!response.IsSuccessStatusCode)
                     throw new BackendException(ExtractError(
@@ -218,6 +221,21 @@ namespace InvoiceAI.Infrastructure.Backend
                 // timeout.
                 return await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
             }
+        }
+
+        private Task<HttpResponseMessage> SendDownloadAsync(string url)
+        {
+            var sameOrigin = !Uri.TryCreate(url, UriKind.Absolute, out var target)
+                || (Uri.TryCreate(_baseUrl, UriKind.Absolute, out var baseUri)
+                    && Uri.Compare(target, baseUri, UriComponents.SchemeAndServer,
+                        UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0);
+            if (sameOrigin)
+                return _http.GetAsync(url);
+            var request = new HttpRequestMessage(HttpMethod.Get, target);
+            foreach (var header in _http.DefaultRequestHeaders)
+                if (!string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase))
+                    request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            return _foreignHttp.SendAsync(request);
         }
 
         public sealed class CreatedSupplier

@@ -28,6 +28,7 @@ public sealed class BackendClient
     private static readonly TimeSpan UnsupportedServerRetry = TimeSpan.FromHours(6);
 
     private readonly HttpClient _http;
+    private readonly HttpClient _foreignHttp;
     private readonly string _baseUrl;
 
     public BackendClient(string baseUrl, string organizationApiKey, HttpMessageHandler? handler = null)
@@ -43,6 +44,8 @@ public sealed class BackendClient
         // The 30-second limit covers every call, release downloads included. A timeout surfaces as
         // TaskCanceledException, which is why the catches below list it.
         _http.Timeout = TimeSpan.FromSeconds(30);
+        _foreignHttp = handler is null ? new HttpClient() : new HttpClient(handler, false);
+        _foreignHttp.Timeout = TimeSpan.FromSeconds(30);
         if (!string.IsNullOrEmpty(organizationApiKey))
             _http.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", organizationApiKey);
@@ -318,7 +321,7 @@ public sealed class BackendClient
         var absolute = downloadUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
             ? downloadUrl
             : $"{_baseUrl}{downloadUrl}";
-        using var response = await _http.GetAsync(absolute).ConfigureAwait(false);
+        using var response = await SendDownloadAsync(absolute).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
             var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -326,6 +329,22 @@ public sealed class BackendClient
                 ?? Strings.Format("Backend_HttpErrorFallback", (int)response.StatusCode));
         }
         return await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>A link on another host gets the default headers except the organisation's bearer key.</summary>
+    private Task<HttpResponseMessage> SendDownloadAsync(string url)
+    {
+        var sameOrigin = !Uri.TryCreate(url, UriKind.Absolute, out var target)
+            || (Uri.TryCreate(_baseUrl, UriKind.Absolute, out var baseUri)
+                && Uri.Compare(target, baseUri, UriComponents.SchemeAndServer,
+                    UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0);
+        if (sameOrigin)
+            return _http.GetAsync(url);
+        var request = new HttpRequestMessage(HttpMethod.Get, target);
+        foreach (var header in _http.DefaultRequestHeaders)
+            if (!string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase))
+                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+        return _foreignHttp.SendAsync(request);
     }
 
     public async Task<CreatedSupplier> CreateSupplierAsync(string organizationId, string name, string taxpayerIdNumber, string code)
