@@ -134,17 +134,21 @@ namespace InvoiceAI.Presentation.Import
         /// <summary>Всё, что привязано к компании: настройки и файлы учёта.</summary>
         private InvoiceSettings ApplyCompanyScope(string companyId)
         {
-            // The id is recorded before the stores are built. If a store constructor throws, the
-            // company still counts as applied and is not retried on the next tab selection.
-            _lastCompanyId = companyId;
+            // The id is recorded only after all stores are built. If a store constructor throws,
+            // the previous stores stay and the company is retried on the next tab selection.
             InvoiceSettings resolved = InvoiceSettings.Load(companyId);
             string legacyCompanyId = resolved.LegacyStorageCompanyId;
-            _history = new InvoiceHistoryStore(InvoiceHistoryStore.ResolveRoot(companyId, legacyCompanyId));
-            _learning = new InvoiceLearningStore(InvoiceLearningStore.ResolvePath(companyId, legacyCompanyId));
+            var history = new InvoiceHistoryStore(InvoiceHistoryStore.ResolveRoot(companyId, legacyCompanyId));
+            var learning = new InvoiceLearningStore(InvoiceLearningStore.ResolvePath(companyId, legacyCompanyId));
             // Очередь и снимок справочников приклеены к компании так же, как учёт:
             // решив перейти на другую компанию, попадаешь в её очередь, а не в чужую.
-            _importQueue = new InvoiceImportQueue(InvoiceImportQueue.ResolvePath(companyId, legacyCompanyId));
-            _catalogSnapshot = new SyrveCatalogSnapshotStore(SyrveCatalogSnapshotStore.ResolvePath(companyId, legacyCompanyId));
+            var importQueue = new InvoiceImportQueue(InvoiceImportQueue.ResolvePath(companyId, legacyCompanyId));
+            var catalogSnapshot = new SyrveCatalogSnapshotStore(SyrveCatalogSnapshotStore.ResolvePath(companyId, legacyCompanyId));
+            _history = history;
+            _learning = learning;
+            _importQueue = importQueue;
+            _catalogSnapshot = catalogSnapshot;
+            _lastCompanyId = companyId;
             return resolved;
         }
 

@@ -112,7 +112,6 @@ namespace InvoiceAI.Presentation.Import
         /// </summary>
         private InvoiceSettings ApplyCompanyScope(string companyId)
         {
-            _lastCompanyId = companyId;
             var settings = InvoiceSettings.Load(companyId);
             var legacyCompanyId = settings.LegacyStorageCompanyId;
             _history = new InvoiceHistoryStore(InvoiceHistoryStore.ResolveRoot(companyId, legacyCompanyId));
@@ -142,6 +141,9 @@ namespace InvoiceAI.Presentation.Import
             _reconciliation.Open(companyId, legacyCompanyId);
             _importQueue = new InvoiceImportQueue(InvoiceImportQueue.ResolvePath(companyId, legacyCompanyId));
             _catalogSnapshot = new SyrveCatalogSnapshotStore(SyrveCatalogSnapshotStore.ResolvePath(companyId, legacyCompanyId));
+            // Recorded last: if a store cannot be built, the company is tried again on the next
+            // tab selection.
+            _lastCompanyId = companyId;
             return settings;
         }
         private void SaveAutoPostPreference(bool enabled)
