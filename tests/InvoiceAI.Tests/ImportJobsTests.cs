@@ -248,6 +248,9 @@ namespace InvoiceAI.Tests
                     BackOfficeData.SwitchCompany(pier.Id);
                     Ui.AnswerDialogs(() => Assert.False((bool)Ui.Call(control, "ApplyCompanyScopeIfChanged")), form => Press(form, "No"));
                     Assert.NotNull(Ui.Field<ParsedInvoice>(control, "_invoice"));
+                    // Kept on the tab's selection too: the catalogue stays the first company's.
+                    Ui.AnswerDialogs(() => Assert.False(control.RefreshForTabSelected()), form => Press(form, "No"));
+                    Assert.NotEqual("Kiosk store", Ui.Field<ComboBoxEdit>(control, "_headerStore").Properties.Items[0].ToString());
                     Ui.AnswerDialogs(() => Assert.True((bool)Ui.Call(control, "ApplyCompanyScopeIfChanged")), form => Press(form, "Yes"));
                     Assert.Null(Ui.Field<ParsedInvoice>(control, "_invoice"));
                     Assert.Equal(pier.Id.ToString(), Ui.Field<string>(control, "_lastCompanyId"));

@@ -185,7 +185,7 @@ namespace InvoiceAI.Presentation.Import
         }
 
         public bool RefreshForTabSelected() =>
-            ApplyCompanyScopeIfChanged() || LoadCatalog();
+            CurrentCompany.Id == _lastCompanyId ? LoadCatalog() : ApplyCompanyScopeIfChanged();
         public bool LoadCatalog() => LoadCatalog(false);
         private bool LoadCatalog(bool automatic)
         {
