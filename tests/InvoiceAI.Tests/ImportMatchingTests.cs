@@ -251,6 +251,7 @@ namespace InvoiceAI.Tests
                     var message = new Message();
                     undo.Invoke(control, new object[] { message, Keys.Control | Keys.Z });
                     Assert.False(Lines(control)[1].CrossedOut);
+                    Assert.DoesNotContain(Strings.Get("CrossedOut_ReviewNotice"), Ui.Field<MemoEdit>(control, "_warnings").Text);
                     Ui.Field<SimpleButton>(control, "_undoButton").PerformClick();
                     Ui.Field<SimpleButton>(control, "_undoButton").PerformClick();
                     Assert.Equal(new decimal?[] { 10m, 20m, 5m, 1m }, Lines(control).Select(line => line.Quantity));

@@ -616,6 +616,7 @@ namespace InvoiceAI.Presentation.Import {
             _lines.ResetBindings();
             _itemsView.RefreshData();
             RebuildPackageNotices();
+            RebuildCrossedOutNotices();
             UpdateSummary();
             MarkInvoiceChanged();
             _undoButton.Enabled = _undoStack.Count > 0;
