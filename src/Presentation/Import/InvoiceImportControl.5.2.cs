@@ -397,6 +397,11 @@ public sealed partial class InvoiceImportControl : UserControl, IDiscountPromptV
 
     private void LoadHistoryDocument(InvoiceHistoryDocument document)
     {
+        if (_importQueue.HasActive)
+        {
+            _importQueue.DeferActive(_invoice);
+        }
+
         ClearInvoice();
         _selectedPath = null;
         _selectedDocument = document.Media;
