@@ -266,7 +266,9 @@ namespace InvoiceAI.Presentation.ProblemReports
             // The width always leaves room for a vertical scroll bar, even when none is shown, and
             // is never below 120.
             int width = Math.Max(120, ClientSize.Width - Inset * 2 - SystemInformation.VerticalScrollBarWidth);
-            int top = Inset;
+            // Child bounds are in scrolled display coordinates, so the current offset is applied.
+            int scrollY = AutoScrollPosition.Y;
+            int top = Inset + scrollY;
 
             _prompt.SetBounds(Inset, top, width, LabelMeasure.Height(_prompt, width));
             top = _prompt.Bottom + 4;
@@ -287,7 +289,7 @@ namespace InvoiceAI.Presentation.ProblemReports
             // The comment takes the remaining height, but at least 110 px. When space is short,
             // the content grows past the view and scrolls.
             int commentHeight = Math.Max(CommentMinHeight,
-                ClientSize.Height - top - bottomBlock);
+                ClientSize.Height - (top - scrollY) - bottomBlock);
             _comment.SetBounds(Inset, top, width, commentHeight);
             top = _comment.Bottom + 2;
 
@@ -319,7 +321,7 @@ namespace InvoiceAI.Presentation.ProblemReports
 
             // A zero width sets no horizontal minimum. The height is the full laid-out content, so
             // the panel scrolls vertically when the content does not fit.
-            AutoScrollMinSize = new Size(0, top);
+            AutoScrollMinSize = new Size(0, top - scrollY);
         }
     }
 }

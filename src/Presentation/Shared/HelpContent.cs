@@ -250,7 +250,9 @@ namespace InvoiceAI.Presentation.Shared
         {
             // Laid out in the panel's own width, leaving room for the vertical scroll bar.
             int width = Math.Max(120, ClientSize.Width - 2 * Inset - SystemInformation.VerticalScrollBarWidth);
-            int top = Inset;
+            // Child bounds are in scrolled display coordinates, so the current offset is applied.
+            int scrollY = AutoScrollPosition.Y;
+            int top = Inset + scrollY;
             bool first = true;
             foreach (Entry entry in _entries)
             {
@@ -270,7 +272,7 @@ namespace InvoiceAI.Presentation.Shared
             }
             // Only a minimum height is set, so the panel scrolls vertically and never
             // horizontally.
-            AutoScrollMinSize = new Size(0, top + Inset);
+            AutoScrollMinSize = new Size(0, top - scrollY + Inset);
         }
 
         private static int ArrangePicture(Entry entry, int width, int top)

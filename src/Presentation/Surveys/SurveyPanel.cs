@@ -299,7 +299,9 @@ namespace InvoiceAI.Presentation.Surveys
             // Room for the vertical scrollbar is always reserved, so the layout width stays the
             // same whether or not the scrollbar shows. The width never drops below 120.
             var width = Math.Max(120, ClientSize.Width - 2 * Inset - SystemInformation.VerticalScrollBarWidth);
-            var y = Inset;
+            // Child bounds are in scrolled display coordinates, so the current offset is applied.
+            var scrollY = AutoScrollPosition.Y;
+            var y = Inset + scrollY;
 
             if (!string.IsNullOrWhiteSpace(_survey.Intro))
             {
@@ -326,7 +328,7 @@ namespace InvoiceAI.Presentation.Surveys
             }
 
             // Width 0 means only content height drives scrolling.
-            AutoScrollMinSize = new Size(0, y);
+            AutoScrollMinSize = new Size(0, y - scrollY);
         }
 
         /// <summary>
