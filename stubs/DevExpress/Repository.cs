@@ -8,7 +8,7 @@ namespace DevExpress.XtraEditors.Controls
 {
     public enum TextEditStyles { Standard, HideTextEditor, DisableTextEditor }
 
-    public enum CheckStyles { Standard = 0 }
+    public enum CheckStyles { Standard = 0, Radio }
 
     public delegate void ChangingEventHandler(object sender, ChangingEventArgs e);
 

@@ -251,7 +251,7 @@ namespace InvoiceAI.Presentation.Surveys
                 editor.Properties.Caption = question.Choices[position];
                 if (!question.Multiple)
                 {
-                    editor.Properties.CheckStyle = (CheckStyles)(-1);
+                    editor.Properties.CheckStyle = CheckStyles.Radio;
                     editor.Properties.RadioGroupIndex = group;
                 }
                 // Both checking and unchecking are forwarded. In a single-choice group the draft
