@@ -22,6 +22,12 @@ namespace InvoiceAI.Presentation.ProblemReports
         public Task<bool> PresentAsync(ReportReply reply)
         {
             var completion = new TaskCompletionSource<bool>();
+            // A handle destroyed before the posted delegate runs resolves to "not shown".
+            EventHandler destroyed = (sender, args) => completion.TrySetResult(false);
+            _owner.HandleDestroyed += destroyed;
+            completion.Task.ContinueWith(
+                task => _owner.HandleDestroyed -= destroyed,
+                TaskContinuationOptions.ExecuteSynchronously);
             try
             {
                 // BeginInvoke returns at once. The task completes only when the dialog closes, or
@@ -32,7 +38,7 @@ namespace InvoiceAI.Presentation.ProblemReports
             catch (InvalidOperationException)
             {
                 // Окно владельца недоступно: показывать некуда.
-                completion.SetResult(false);
+                completion.TrySetResult(false);
             }
             return completion.Task;
         }
@@ -46,14 +52,14 @@ namespace InvoiceAI.Presentation.ProblemReports
                     dialog.ShowDialog(_owner);
                     // The result is true whenever the dialog was shown and closed, whatever button
                     // was used.
-                    completion.SetResult(true);
+                    completion.TrySetResult(true);
                 }
             }
             catch (Exception exception)
             {
                 // Failures while building or showing the dialog go to whoever awaits the task, not
                 // to the UI thread's exception handler.
-                completion.SetException(exception);
+                completion.TrySetException(exception);
             }
         }
     }

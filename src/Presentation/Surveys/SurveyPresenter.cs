@@ -21,6 +21,12 @@ namespace InvoiceAI.Presentation.Surveys
         public Task<SurveyPresentation> PresentAsync(SurveyDefinition survey)
         {
             var completion = new TaskCompletionSource<SurveyPresentation>();
+            // A handle destroyed before the posted delegate runs resolves to "not shown".
+            EventHandler destroyed = (sender, args) => completion.TrySetResult(SurveyPresentation.NotShown());
+            _owner.HandleDestroyed += destroyed;
+            completion.Task.ContinueWith(
+                task => _owner.HandleDestroyed -= destroyed,
+                TaskContinuationOptions.ExecuteSynchronously);
             try
             {
                 // BeginInvoke returns at once, so the caller waits on the task rather than on the
@@ -30,7 +36,7 @@ namespace InvoiceAI.Presentation.Surveys
             }
             catch (InvalidOperationException)
             {
-                completion.SetResult(SurveyPresentation.NotShown());
+                completion.TrySetResult(SurveyPresentation.NotShown());
             }
 
             return completion.Task;
@@ -45,7 +51,7 @@ namespace InvoiceAI.Presentation.Surveys
                     // Modal on the UI thread. The task completes only after the dialog closes.
                     var outcome = dialog.ShowDialog(_owner);
                     // Answers are read inside the using block, before the dialog is disposed.
-                    completion.SetResult(outcome == DialogResult.OK
+                    completion.TrySetResult(outcome == DialogResult.OK
                         ? SurveyPresentation.Answered(dialog.Answers)
                         : SurveyPresentation.Postponed());
                 }
@@ -54,7 +60,7 @@ namespace InvoiceAI.Presentation.Surveys
             {
                 // Failures to build or show the dialog fault the task instead of escaping into the
                 // message loop.
-                completion.SetException(error);
+                completion.TrySetException(error);
             }
         }
     }
