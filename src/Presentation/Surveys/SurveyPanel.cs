@@ -124,9 +124,9 @@ namespace InvoiceAI.Presentation.Surveys
             {
                 case SurveyQuestionKind.Nps:
                     // NPS has 11 buttons (0–10) and CSAT has 5 (1–5).
-                    return BuildScale(question, prompt, 0, 10, NpsButtonHeight, "Survey_NpsLow", "Survey_NpsHigh");
+                    return BuildScale(question, prompt, SurveyDraft.NpsMin, SurveyDraft.NpsMax, NpsButtonHeight, "Survey_NpsLow", "Survey_NpsHigh");
                 case SurveyQuestionKind.Csat:
-                    return BuildScale(question, prompt, 1, 5, CsatButtonHeight, "Survey_CsatLow", "Survey_CsatHigh");
+                    return BuildScale(question, prompt, SurveyDraft.CsatMin, SurveyDraft.CsatMax, CsatButtonHeight, "Survey_CsatLow", "Survey_CsatHigh");
                 case SurveyQuestionKind.Choice:
                     return BuildChoices(question, prompt);
                 default:
@@ -175,7 +175,7 @@ namespace InvoiceAI.Presentation.Surveys
                 commentCaption = TextLabel(Strings.Get("Survey_CommentPrompt"), _smallFont, SystemColors.GrayText);
                 Controls.Add(commentCaption);
                 comment = new MemoEdit();
-                comment.Properties.MaxLength = 2000;
+                comment.Properties.MaxLength = SurveyDraft.MaxTextLength;
                 var commentEditor = comment;
                 comment.EditValueChanged += (sender, args) => _draft.SetComment(question.Id, commentEditor.Text);
                 Controls.Add(comment);
@@ -278,7 +278,7 @@ namespace InvoiceAI.Presentation.Surveys
         private QuestionView BuildText(SurveyQuestion question, Label prompt)
         {
             var editor = new MemoEdit();
-            editor.Properties.MaxLength = 2000;
+            editor.Properties.MaxLength = SurveyDraft.MaxTextLength;
             editor.EditValueChanged += (sender, args) => _draft.SetText(question.Id, editor.Text);
             Controls.Add(editor);
 
