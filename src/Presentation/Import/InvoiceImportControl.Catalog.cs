@@ -49,7 +49,7 @@ namespace InvoiceAI.Presentation.Import
             var index = 0;
             // Column order on screen follows call order: each visible column takes the next index,
             // and hidden ones do not use one.
-            ShowColumn("SelectedForBatch", "✓", StatusRowHeight, true, false, ref index, "n2", true, "Tip_ColSelected");
+            ShowColumn("SelectedForBatch", "✓", 34, true, false, ref index, "n2", true, "Tip_ColSelected");
             ShowColumn("SourceLineNumber", "№", 36, false, true, ref index, "n0");
             ShowColumn("CrossedOut", Strings.Get("Col_CrossedOut"), 62, true, false, ref index, "n2", true, "Tip_ColCrossedOut");
             ShowColumn("Name", Strings.Get("Col_Name"), 230, true, false, ref index);
@@ -68,7 +68,7 @@ namespace InvoiceAI.Presentation.Import
             ShowColumn("UnitPriceWithoutVat", Strings.Get("Col_PriceWithoutVat"), 90, true, true, ref index);
             ShowColumn("UnitPriceWithVat", Strings.Get("Col_PriceWithVat"), 90, true, true, ref index, "n2", false);
             ShowColumn("TotalWithoutVat", Strings.Get("Col_TotalWithoutVat"), 100, true, true, ref index, "n2", false);
-            ShowColumn("VatRate", Strings.Get("Col_VatRate"), WarningsHeight, true, true, ref index, "n2", false);
+            ShowColumn("VatRate", Strings.Get("Col_VatRate"), 64, true, true, ref index, "n2", false);
             ShowColumn("VatAmount", Strings.Get("Col_VatAmount"), 80, true, true, ref index, "n2", false);
             ShowColumn("TotalWithVat", Strings.Get("Col_TotalWithVat"), 100, true, true, ref index);
             ShowColumn("LineDiscountWithVat", Strings.Get("Col_LineDiscount"), 80, false, true, ref index, "n2", false);
@@ -373,7 +373,7 @@ namespace InvoiceAI.Presentation.Import
             if (selectedSupplier == null)
             {
                 _supplierMatchCaption.Text = Strings.Get("Supplier_NotFoundIndicator");
-                _supplierMatchCaption.Appearance.ForeColor = Color.FromArgb(190, 60, CompactWarningsHeight);
+                _supplierMatchCaption.Appearance.ForeColor = Color.FromArgb(190, 60, 40);
             }
             // «Из памяти» - только когда поставщик подставлен именно по памяти о
             // контрагенте; как остальные плашки памяти - серым.

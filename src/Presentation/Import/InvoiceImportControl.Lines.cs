@@ -177,7 +177,7 @@ namespace InvoiceAI.Presentation.Import {
             // The search entry is always the first item. _shownRanking holds the candidate ids in
             // the order they are displayed.
             _productEditor.Items.Add(SearchOtherProduct);
-            foreach (var candidate in DropdownCandidates.For(line, _matcher, UndoDepth)) {
+            foreach (var candidate in DropdownCandidates.For(line, _matcher, 25)) {
                 var label = CandidateLabel(candidate.Key, candidate.Value);
                 if (_productChoices.ContainsKey(label)) {
                     // Candidates with the same score, name and group give the same label. The
@@ -376,7 +376,7 @@ namespace InvoiceAI.Presentation.Import {
             if (_bindingHeader || _invoice == null || _invoice.ExciseAllocated || !_invoice.ExciseAmount.HasValue || _invoice.ExciseAmount.Value <= 0) {
                 return;
             }
-            var result = ExciseAllocator.Allocate(_invoice, 0.05m);
+            var result = ExciseAllocator.Allocate(_invoice, ExciseAllocator.DefaultRetailExciseRate);
             switch (result.Outcome) {
             case ExciseAllocationOutcome.Applied:
                 _invoice.ExciseAllocated = true;

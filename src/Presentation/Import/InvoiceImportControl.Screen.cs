@@ -311,7 +311,7 @@ namespace InvoiceAI.Presentation.Import
             // the splitter the user placed.
             if (split.Panel2Collapsed != show) return;
             split.Panel2Collapsed = !show;
-            if (show) split.SplitterDistance = split.Width * WarningsHeight / 100;
+            if (show) split.SplitterDistance = split.Width * 64 / 100;
             _togglePreviewButton.Text = Strings.Get(show ? "Import_HidePreviewButton" : "Import_ShowPreviewButton");
         }
         private Control BuildGridToolbar() => new WrapPanel { Padding = new Padding(0, 0, 0, 2), Controls =
