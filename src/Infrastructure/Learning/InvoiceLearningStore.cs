@@ -84,8 +84,7 @@ namespace InvoiceAI.Infrastructure.Learning
 				// This keeps the text stable across scale, for example 2.500m and 2.5m both
 				// serialize as "2.5". The change checks in RememberPackage and ApplyPackage depend
 				// on it.
-				decimal value = entry.Ratio / Trailing;
-				shape.Ratio = value.ToString(CultureInfo.InvariantCulture);
+				shape.Ratio = (entry.Ratio / Trailing).ToString(CultureInfo.InvariantCulture);
 				shape.UnitName = entry.UnitName;
 				shape.ContainerId = entry.ContainerId;
 				return JsonConvert.SerializeObject(shape);
@@ -101,14 +100,14 @@ namespace InvoiceAI.Infrastructure.Learning
 				try
 				{
 					Shape shape = JsonConvert.DeserializeObject<Shape>(json);
-					decimal num;
-					if (shape == null || !decimal.TryParse(shape.Ratio, NumberStyles.Number, CultureInfo.InvariantCulture, out num) || num <= decimal.Zero)
+					decimal ratio;
+					if (shape == null || !decimal.TryParse(shape.Ratio, NumberStyles.Number, CultureInfo.InvariantCulture, out ratio) || ratio <= decimal.Zero)
 					{
 						return false;
 					}
 					entry = new PackageLearningEntry
 					{
-						Ratio = num,
+						Ratio = ratio,
 						UnitName = shape.UnitName,
 						ContainerId = shape.ContainerId
 					};
@@ -267,8 +266,8 @@ namespace InvoiceAI.Infrastructure.Learning
 			}
 			lock (_gate)
 			{
-				decimal value;
-				return (!_data.LastPriceBySupplierProduct.TryGetValue(SupplierProductKey(supplierID, productID), out value)) ? ((decimal?)null) : new decimal?(value);
+				decimal price;
+				return _data.LastPriceBySupplierProduct.TryGetValue(SupplierProductKey(supplierID, productID), out price) ? price : (decimal?)null;
 			}
 		}
 
@@ -281,10 +280,10 @@ namespace InvoiceAI.Infrastructure.Learning
 			}
 			lock (_gate)
 			{
-				string text = Normalize(recognizedSupplier);
-				if (!string.IsNullOrEmpty(text))
+				string supplierName = Normalize(recognizedSupplier);
+				if (!string.IsNullOrEmpty(supplierName))
 				{
-					SetShared(_data.SupplierByRecognizedName, "supplier_name", text, supplierID.ToString("D"));
+					SetShared(_data.SupplierByRecognizedName, "supplier_name", supplierName, supplierID.ToString("D"));
 				}
 				foreach (ParsedLine line in lines ?? Enumerable.Empty<ParsedLine>())
 				{
@@ -298,15 +297,15 @@ namespace InvoiceAI.Infrastructure.Learning
 						RememberIdentity(supplierID, line, productID);
 					}
 					// The line's own store wins over the header store.
-					Guid? value = ((!line.StoreId.HasValue) ? headerStoreID : line.StoreId);
-					if (value.HasValue)
+					Guid? storeID = line.StoreId ?? headerStoreID;
+					if (storeID.HasValue)
 					{
-						SetShared(_data.StoreBySupplierProduct, "store", SupplierProductKey(supplierID, productID), value.Value.ToString("D"));
+						SetShared(_data.StoreBySupplierProduct, "store", SupplierProductKey(supplierID, productID), storeID.Value.ToString("D"));
 					}
 					// Only a package resolved by a real source is learned: not the default value,
 					// not Unresolved and not UnitConversion. A manual edit is always learned.
-					bool flag = line.PackageSource != 0 && line.PackageSource != PackageSource.Unresolved && line.PackageSource != PackageSource.UnitConversion;
-					if (line.PackageManuallyEdited || flag)
+					bool resolvedBySource = line.PackageSource != PackageSource.None && line.PackageSource != PackageSource.Unresolved && line.PackageSource != PackageSource.UnitConversion;
+					if (line.PackageManuallyEdited || resolvedBySource)
 					{
 						RememberPackage(productID, new PackageLearningEntry
 						{
@@ -336,26 +335,26 @@ namespace InvoiceAI.Infrastructure.Learning
 		/// </summary>
 		private void RememberIdentity(Guid supplierID, ParsedLine line, Guid productID)
 		{
-			string text = supplierID.ToString("N");
-			HashSet<string> value;
-			if (!_data.ProductsBySupplier.TryGetValue(text, out value))
+			string supplierKey = supplierID.ToString("N");
+			HashSet<string> products;
+			if (!_data.ProductsBySupplier.TryGetValue(supplierKey, out products))
 			{
-				_data.ProductsBySupplier[text] = value = new HashSet<string>(StringComparer.Ordinal);
+				_data.ProductsBySupplier[supplierKey] = products = new HashSet<string>(StringComparer.Ordinal);
 			}
-			string text2 = productID.ToString("N");
-			if (value.Add(text2))
+			string productKey = productID.ToString("N");
+			if (products.Add(productKey))
 			{
-				MarkShared("supplier_product", text + ":" + text2);
+				MarkShared("supplier_product", supplierKey + ":" + productKey);
 			}
-			string text3 = _names.Remember(supplierID, line.Name, productID);
-			if (text3 != null)
+			string nameKey = _names.Remember(supplierID, line.Name, productID);
+			if (nameKey != null)
 			{
-				MarkShared("name", text + ":" + text3);
+				MarkShared("name", supplierKey + ":" + nameKey);
 			}
-			string text4 = Normalize(line.SupplierCode);
-			if (!string.IsNullOrEmpty(text4))
+			string supplierCode = Normalize(line.SupplierCode);
+			if (!string.IsNullOrEmpty(supplierCode))
 			{
-				SetShared(_data.ProductBySupplierCode, "supplier_code", text + ":" + text4, productID.ToString("D"));
+				SetShared(_data.ProductBySupplierCode, "supplier_code", supplierKey + ":" + supplierCode, productID.ToString("D"));
 			}
 		}
 		/// <summary>
@@ -408,7 +407,7 @@ namespace InvoiceAI.Infrastructure.Learning
 				byte[] data = ProtectedData.Unprotect(File.ReadAllBytes(_path), Entropy, DataProtectionScope.LocalMachine);
 				return JsonConvert.DeserializeObject<LearningData>(Encoding.UTF8.GetString(data)) ?? new LearningData();
 			}
-			catch (Exception exception) when ((exception is CryptographicException || exception is JsonException))
+			catch (Exception exception) when (exception is CryptographicException || exception is JsonException)
 			{
 				// Never delete the file (memory feeding back after recovery);
 				// set it aside once and let an empty memory start
@@ -432,28 +431,28 @@ namespace InvoiceAI.Infrastructure.Learning
 			byte[] bytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_data)), Entropy, DataProtectionScope.LocalMachine);
 			// The temp file sits beside the target, which File.Replace needs (same volume). A
 			// fresh name per call avoids reusing a leftover temp.
-			string text = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+			string tempPath = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
 			try
 			{
-				File.WriteAllBytes(text, bytes);
+				File.WriteAllBytes(tempPath, bytes);
 				if (File.Exists(_path))
 				{
 					// File.Replace needs an existing destination, so the first save uses Move
 					// instead.
-					File.Replace(text, _path, null);
+					File.Replace(tempPath, _path, null);
 				}
 				else
 				{
-					File.Move(text, _path);
+					File.Move(tempPath, _path);
 				}
 			}
 			finally
 			{
 				// Removes the temp file only if the replace or move did not consume it, for
 				// example after an exception.
-				if (File.Exists(text))
+				if (File.Exists(tempPath))
 				{
-					File.Delete(text);
+					File.Delete(tempPath);
 				}
 			}
 		}
@@ -547,7 +546,7 @@ namespace InvoiceAI.Infrastructure.Learning
 		{
 			// Lines without a product are dropped. An invoice left with no lines is not counted at
 			// all.
-			List<HistoricalLine> lines = invoice.Lines.Where((HistoricalLine line) => line != null && line.ProductId != Guid.Empty).ToList();
+			List<HistoricalLine> lines = invoice.Lines.Where(line => line != null && line.ProductId != Guid.Empty).ToList();
 			if (lines.Count == 0)
 			{
 				return;
@@ -874,7 +873,7 @@ namespace InvoiceAI.Infrastructure.Learning
 				case "name":
 				{
 					int split = key.IndexOf(KeySeparator);
-					Guid? product = ((split > 0) ? _names.Get(key.Substring(0, split), key.Substring(split + 1)) : null);
+					Guid? product = split > 0 ? _names.Get(key.Substring(0, split), key.Substring(split + 1)) : null;
 					if (!product.HasValue)
 					{
 						return false;
