@@ -28,7 +28,7 @@ public sealed class BackendClient
     private static readonly TimeSpan UnsupportedServerRetry = TimeSpan.FromHours(6);
 
     private readonly HttpClient _http;
-    private readonly HttpClient _foreignHttp;
+    private readonly HttpMessageHandler? _handler;
     private readonly string _baseUrl;
 
     public BackendClient(string baseUrl, string organizationApiKey, HttpMessageHandler? handler = null)
@@ -44,8 +44,7 @@ public sealed class BackendClient
         // The 30-second limit covers every call, release downloads included. A timeout surfaces as
         // TaskCanceledException, which is why the catches below list it.
         _http.Timeout = TimeSpan.FromSeconds(30);
-        _foreignHttp = handler is null ? new HttpClient() : new HttpClient(handler, false);
-        _foreignHttp.Timeout = TimeSpan.FromSeconds(30);
+        _handler = handler;
         if (!string.IsNullOrEmpty(organizationApiKey))
             _http.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Bearer", organizationApiKey);
@@ -344,7 +343,10 @@ public sealed class BackendClient
         foreach (var header in _http.DefaultRequestHeaders)
             if (!string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase))
                 request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-        return _foreignHttp.SendAsync(request);
+        // Built only here, as release links on another host are rare; the handler stays _http's.
+        var foreignHttp = _handler is null ? new HttpClient() : new HttpClient(_handler, false);
+        foreignHttp.Timeout = _http.Timeout;
+        return foreignHttp.SendAsync(request);
     }
 
     public async Task<CreatedSupplier> CreateSupplierAsync(string organizationId, string name, string taxpayerIdNumber, string code)
