@@ -63,6 +63,7 @@ namespace InvoiceAI.Infrastructure.Settings
         public string? UsedPath { get; private set; }
         [JsonIgnore]
         public string? LoadError { get; private set; }
+        private string? _unreadablePath;
 
         /// <summary>
         /// True when this config was saved against a different company than the
@@ -209,8 +210,8 @@ namespace InvoiceAI.Infrastructure.Settings
                 catch (Exception error)
                 {
                     // An unreadable file yields defaults with LoadError set and no UsedPath, so a
-                    // later Save writes to the preferred path, not over the broken file.
-                    var failed = new InvoiceSettings();
+                    // later Save writes to the preferred path, and refuses when that is the broken file.
+                    var failed = new InvoiceSettings { _unreadablePath = path };
                     failed.SetLoadError(Strings.Format("Settings_LoadFailed", path, error.Message));
                     return failed;
                 }
@@ -241,6 +242,11 @@ namespace InvoiceAI.Infrastructure.Settings
             // Saving goes back to the file that was loaded, keeping data in the fallback folder it
             // was found in.
             var path = string.IsNullOrEmpty(UsedPath) ? PreferredPath() : UsedPath;
+            if (path == _unreadablePath)
+            {
+                throw new IOException(Strings.Get("Settings_NotOverwritten"));
+            }
+
             var directory = Path.GetDirectoryName(path!);
             if (!string.IsNullOrEmpty(directory))
             {
