@@ -92,9 +92,9 @@ namespace InvoiceAI.Application.Importing
             // Without a document net total, the net target keeps the old net-to-gross ratio, for
             // example net 100 and gross 121 scaled to gross 110 gives 90.91.
             var targetWithoutVat = invoice.TotalWithoutVat ?? (oldTotalWithoutVat > 0m ? decimal.Round(oldTotalWithoutVat * invoice.TotalWithVat.Value / oldTotalWithVat, 2, MidpointRounding.AwayFromZero) : 0m);
-            // Excise is excluded from what the lines receive because it sits outside the line
-            // totals.
-            var newWithVat = Allocate(lines, line => line.TotalWithVat.Value, invoice.TotalWithVat.Value - (invoice.ExciseAmount ?? 0m));
+            // An excise not yet on the lines is excluded from what they receive because it sits
+            // outside the line totals.
+            var newWithVat = Allocate(lines, line => line.TotalWithVat.Value, invoice.TotalWithVat.Value - (invoice.ExciseAllocated ? 0m : invoice.ExciseAmount ?? 0m));
             // If no line has a net total, every net value becomes zero, and VAT then equals the
             // whole gross.
             var newWithoutVat = oldTotalWithoutVat > 0m ? Allocate(lines, line => line.TotalWithoutVat ?? 0m, targetWithoutVat) : new decimal[lines.Count];
